@@ -42,9 +42,8 @@ namespace Filters
         public Method FilterMethod
         {
             get { return _filterMethod; }
-            // The notice names FilterMethodS, the string column a grid binds to, so listeners on
-            // "FilterMethod" receive nothing.
-            set { _filterMethod = value; OnPropertyChanged("FilterMethodS"); }
+            // Notices for the property and for FilterMethodS, the string column a grid binds to.
+            set { _filterMethod = value; OnPropertyChanged("FilterMethod"); OnPropertyChanged("FilterMethodS"); }
         }
 
         // Required to enable datagridview support for enumeration automatic binding

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using FileHolder;
 using Configuration;
 using Decompresser;
-using NorleTec.Filters;
+using Filters;
 using NorleTec_Production.FTP;
 using Schematrix;
 using ThreadHandler;
@@ -817,12 +817,11 @@ namespace NorleTec
                         }
                     }
                 }
-                if (sr != null) sr.Close();
-
                 if (!foundInside)
                 {
                     if (File.Exists(PasswordPath))
                     {
+                        if (sr != null) sr.Close();
                         sr = File.OpenText(PasswordPath);
                     }
                     if (sr != null)
@@ -903,11 +902,11 @@ namespace NorleTec
                         }
                     }
                 }
-                if (sr != null) sr.Close();
                 if (string.IsNullOrEmpty(e.Password))
                 {
                     if (File.Exists(PasswordPath))
                     {
+                        if (sr != null) sr.Close();
                         sr = File.OpenText(PasswordPath);
                     }
                     if (sr != null)

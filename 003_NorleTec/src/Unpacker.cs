@@ -15,15 +15,15 @@ namespace NorleTec
             {
                 switch (_rarfile.FileType)
                 {
-                    case FileHolder.CompressedFile.Filetype.rar:
+                    case FileHolder.CompressedFile.Filetype.Rar:
                         return unPackRarFiles(_rarfile.FullFilename);
-                    case FileHolder.CompressedFile.Filetype.zip:
+                    case FileHolder.CompressedFile.Filetype.Zip:
                         return unPackZipFiles(_rarfile.FullFilename);
-                    case FileHolder.CompressedFile.Filetype.z7:
+                    case FileHolder.CompressedFile.Filetype.Z7Zip:
                         return unPack7zipFiles(_rarfile.FullFilename);
-                    case FileHolder.CompressedFile.Filetype.iso:
+                    case FileHolder.CompressedFile.Filetype.ISO:
                         return UnPackIsoFiles(_rarfile.FullFilename);
-                    case FileHolder.CompressedFile.Filetype.hj:
+                    case FileHolder.CompressedFile.Filetype.HJ:
                         return UnPackHjFiles(_rarfile.FullFilename);
                     case FileHolder.CompressedFile.Filetype.Tar:
                         return UnPackTarFiles(_rarfile.FullFilename);
@@ -525,15 +525,14 @@ namespace NorleTec
 
                     }
                 }
-                if (streamReader != null)
-                {
-                    streamReader.Close();
-                }
-
                 if (!foundData)
                 {
                     if (File.Exists(PasswordPath))
                     {
+                        if (streamReader != null)
+                        {
+                            streamReader.Close();
+                        }
                         streamReader = File.OpenText(PasswordPath);
                     }
                     if (streamReader != null)
@@ -613,9 +612,9 @@ namespace NorleTec
             {
                 passwordReader.WaitOne();
                 string passwordtry = e.Password;
-                if (!String.IsNullOrEmpty(_rarfile.PasswordPath))
+                if (!String.IsNullOrEmpty(PasswordPath))
                 {
-                    StreamReader streamReader = File.OpenText(_rarfile.PasswordPath);
+                    StreamReader streamReader = File.OpenText(PasswordPath);
                     while (!streamReader.EndOfStream && !String.IsNullOrEmpty(passwordtry))
                     {
                         string pass = streamReader.ReadLine();
