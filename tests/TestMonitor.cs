@@ -53,12 +53,19 @@ public sealed class TestMonitor : IDisposable
 
     public static string TestData(string name)
     {
+        return Find(Path.Combine("..", "shared", "testdata", name));
+    }
+
+    /// <summary>
+    /// The file at this path from the project's root (found upwards from the test's folder)
+    /// </summary>
+    public static string Find(string path)
+    {
         for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
         {
-            string path = Path.Combine(dir.FullName, "..", "shared", "testdata", name);
-            if (File.Exists(path)) return path;
+            if (File.Exists(Path.Combine(dir.FullName, path))) return Path.GetFullPath(Path.Combine(dir.FullName, path));
         }
-        throw new FileNotFoundException(name);
+        throw new FileNotFoundException(path);
     }
 
     public void Dispose()

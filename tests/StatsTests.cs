@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using Configuration;
+using FileHolder;
+using Xunit;
+using Api = APIHandler.APIHandler;
+
+public class StatsTests : IDisposable
+{
+    readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "stats-" + Guid.NewGuid().ToString("N"))).FullName;
+    readonly string dataFile;
+    readonly Server server;
+
+    public StatsTests()
+    {
+        dataFile = Path.Combine(folder, "stats.json");
+        File.WriteAllText(dataFile, "{\"helptopics\": [{\"title\": \"Start\", \"body\": \"Pick a folder\"}], \"changelogs\": [{\"title\": \"1.0\", \"body\": \"First release\"}]}");
+        server = new Server("/usr/bin/python3 " + Server.Stub("stats_server.py") + " {port} " + dataFile);
+        Api.client.Proxy = new WebProxy("http://127.0.0.1:" + server.Port);
+    }
+
+    public void Dispose()
+    {
+        Api.client.Proxy = null;
+        server.Dispose();
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void Api_calls_are_saved_and_answered_by_the_stats_server()
+    {
+        Api.SavePassword("p&w 1", "movie.rar");
+        Api.SaveError("disk full", "pc1");
+        Api.RegisterUser("2026-12-14", "active", "1.0");
+
+        Assert.Equal(new[] { "p&w 1" }, Api.GetPasswords("movie.rar"));
+        Assert.Equal(new Dictionary<string, string> { { "Start", "Pick a folder" } }, Api.GetHelpTopics());
+        Assert.Equal(new Dictionary<string, string> { { "1.0", "First release" } }, Api.GetChangelogTopics());
+        string records = File.ReadAllText(dataFile);
+        Assert.Contains("\"message\": \"disk full\",\n   \"id\": \"pc1\"", records);
+        Assert.Contains("\"status\": \"active\"", records);
+    }
+
+    [Fact]
+    public void Without_a_server_the_calls_answer_empty()
+    {
+        Api.client.Proxy = new WebProxy("http://127.0.0.1:" + Server.FreePort());
+
+        Assert.Empty(Api.GetPasswords("movie.rar"));
+        Assert.Empty(Api.GetHelpTopics());
+        Assert.Empty(Api.GetChangelogTopics());
+    }
+
+    [Fact]
+    public void ErrorLogger_writes_the_log_file_and_with_saveInDb_the_stats_server()
+    {
+        string message = "note " + Guid.NewGuid();
+        ErrorLogger.noteError(message, ErrorLogger.LogType.UnpackMonitor, true);
+
+        Assert.Contains("UnpackMonitor: " + message, File.ReadAllText(ErrorLogger.LogFile));
+        Assert.Contains("\"message\": \"" + message + "\",\n   \"id\": \"" + Environment.MachineName + "\"", File.ReadAllText(dataFile));
+    }
+
+    [Fact]
+    public void Monitor_puts_the_servers_password_on_the_archive_and_uses_it_at_the_next_scan()
+    {
+        using (TestMonitor t = new TestMonitor())
+        {
+            Api.SavePassword("test", "locked.rar");
+            t.Put("Rar.encrypted_filesOnly.rar", "locked.rar");
+
+            CompressedFile found = Assert.Single(t.Scan());
+            Assert.Equal(CompressedFile.Status.Password_Needed, found.RarStatus);
+            Assert.Equal("test", found.Password);
+
+            Assert.Equal(CompressedFile.Status.done, Assert.Single(t.Scan()).RarStatus);
+            Assert.True(File.Exists(Path.Combine(t.Unpack, "jpg/test.jpg")));
+        }
+    }
+
+    [Fact]
+    public void Monitor_saves_a_password_found_in_password_txt_to_the_server()
+    {
+        using (TestMonitor t = new TestMonitor())
+        {
+            File.WriteAllText(Path.Combine(t.Watched, "password.txt"), "test\n");
+            t.Put("Rar.encrypted_filesOnly.rar", "found.rar");
+
+            Assert.Equal(CompressedFile.Status.done, Assert.Single(t.Scan()).RarStatus);
+            Assert.Equal(new[] { "test" }, Api.GetPasswords("found.rar"));
+        }
+    }
+}
