@@ -40,6 +40,14 @@ public sealed class TestMonitor : IDisposable
         if (started) Monitor.ScanNow();
         else Monitor.Start();
         started = true;
+        return WaitScan();
+    }
+
+    /// <summary>
+    /// Waits until the scan that a call of the monitor's own started is done
+    /// </summary>
+    public CompressedFile[] WaitScan()
+    {
         Assert.True(scanned.WaitOne(60000), "the scan did not finish");
         return Monitor.GetListObjects();
     }

@@ -124,8 +124,10 @@ namespace Schematrix
                 entryIndex++;
                 for (int volume = e.VolumeIndexFirst; volume <= e.VolumeIndexLast; volume++)
                 {
-                    string name = archive.Volumes.ElementAt(volume).FileName;
-                    header = new RARHeaderData { ArcNameW = string.IsNullOrEmpty(name) ? ArchivePathName : name };
+                    // the volume's name in the form the archive's path was given, as the native library names it
+                    string name = Path.GetFileName(archive.Volumes.ElementAt(volume).FileName);
+                    string folder = ArchivePathName.Remove(ArchivePathName.Length - Path.GetFileName(ArchivePathName).Length);
+                    header = new RARHeaderData { ArcNameW = string.IsNullOrEmpty(name) ? ArchivePathName : folder + name };
                     firstHeaderOfEntry = volume == e.VolumeIndexFirst;
                     yield return e;
                 }
