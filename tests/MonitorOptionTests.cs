@@ -153,7 +153,7 @@ public class MonitorOptionTests
     }
 
     [Fact]
-    public void A_banned_archive_is_not_unpacked_until_unbanned_and_reset_empties_the_lists()
+    public void Banned_and_done_archives_are_passed_over_until_unbanned_or_reset()
     {
         using (TestMonitor t = new TestMonitor())
         {
@@ -167,19 +167,25 @@ public class MonitorOptionTests
 
             Assert.True(t.Monitor.unbanFile(fullName));
             Assert.Equal(CompressedFile.Status.done, Assert.Single(t.WaitScan()).RarStatus);
-            Assert.True(File.Exists(t.Unpack + "/later.txt"));
+            File.Delete(t.Unpack + "/later.txt");
+            Assert.Equal(CompressedFile.Status.done, Assert.Single(t.Scan()).RarStatus);
+            Assert.False(File.Exists(t.Unpack + "/later.txt"));
 
             t.Monitor.resetFoundList();
             Assert.Empty(t.Monitor.GetListObjects());
             Assert.Single(t.Scan());
+            Assert.True(File.Exists(t.Unpack + "/later.txt"));
         }
     }
 
     [Fact]
-    public void A_monitor_saved_and_loaded_again_resumes_its_unfinished_archives()
+    public void A_monitor_saved_and_loaded_again_resumes_its_unfinished_archives_only()
     {
         using (TestMonitor t = new TestMonitor())
         {
+            Archives.Zip(t.Watched + "/done.zip", "done.txt", "done");
+            t.Scan();
+            File.Delete(t.Unpack + "/done.txt");
             string dest = t.Folder + "/kept";
             t.Monitor.Filters.Add(new Filter(Filter.Method.StringContains, "keep", dest, "keep"));
             t.Monitor.FTPHost = new FtpHost("127.0.0.1", 21, "user", "pw");
@@ -188,13 +194,17 @@ public class MonitorOptionTests
             MemoryStream saved = new MemoryStream();
             new BinaryFormatter().Serialize(saved, t.Monitor);
             saved.Position = 0;
+            t.Monitor.KeepAlive = false;
+            t.Monitor.ScanNow();
 
             Monitor loaded = (Monitor)new BinaryFormatter().Deserialize(saved);
             loaded.Loaded = true;
             t.Use(loaded);
+            loaded.Start();
 
-            Assert.Equal(CompressedFile.Status.done, Assert.Single(t.Scan()).RarStatus);
+            Assert.Equal(CompressedFile.Status.done, Assert.Single(t.WaitScan()).RarStatus);
             Assert.Equal("kept", Read(dest + "/keep.txt"));
+            Assert.False(File.Exists(t.Unpack + "/done.txt"));
             Assert.False(Directory.Exists(t.Watched + "/TmpFtp"));
         }
     }

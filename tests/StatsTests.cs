@@ -64,6 +64,21 @@ public class StatsTests : IDisposable
     }
 
     [Fact]
+    public void Monitor_with_SaveInformationInDb_puts_an_unpackers_error_on_the_server()
+    {
+        using (TestMonitor t = new TestMonitor(new StandardMonitorSettings { UseLogging = true }))
+        {
+            t.Monitor.SaveInformationInDb = true;
+            File.WriteAllText(Path.Combine(t.Unpack, "movie.bin"), "already here");
+            Archives.Split(Path.Combine(t.Watched, "movie.bin"), new byte[30000], 20000);
+
+            t.Scan();
+
+            Assert.Contains("\"message\": \"Unpacking HjFiles: ", File.ReadAllText(dataFile));
+        }
+    }
+
+    [Fact]
     public void Monitor_puts_the_servers_password_on_the_archive_and_uses_it_at_the_next_scan()
     {
         using (TestMonitor t = new TestMonitor())

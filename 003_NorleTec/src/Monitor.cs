@@ -175,7 +175,11 @@ namespace NorleTec
                             {
                                 return;
                             }
-                            if (t.RarStatus != CompressedFile.Status.ok_File_reset_Path_not_same && File.Exists(t.FullFilename)) // if not allready done
+                            if (t.RarStatus == CompressedFile.Status.done)
+                            {
+                                //allready done, it stays in the list
+                            }
+                            else if (t.RarStatus != CompressedFile.Status.ok_File_reset_Path_not_same && File.Exists(t.FullFilename)) // if not allready tried
                             {
                                 CompressedFile outRar = t;
                                 if (isProceedAllowed(t, out outRar))
@@ -208,6 +212,7 @@ namespace NorleTec
                                     unpack.UnpackAsSubtree = UseSubTree;
                                     unpack.UseOverwrite = UseOverwrite;
                                     unpack.UseSeparateFolders = UseSeparateFolders;
+                                    unpack.SaveInformationInDb = SaveInformationInDb;
 
                                     t.RarStatus = CompressedFile.Status.files_being_unpacked;
                                     if (!KeepAlive)
@@ -482,8 +487,9 @@ namespace NorleTec
                                         {
                                             if (isUnpackFileType(file.Name))
                                             {
-                                                rarList.Add(new CompressedFile(file, unpackDirectory, MonitorID));
-                                                rarListFound.Add(new CompressedFile(file, unpackDirectory, MonitorID));
+                                                CompressedFile found = new CompressedFile(file, unpackDirectory, MonitorID);
+                                                rarList.Add(found);
+                                                rarListFound.Add(found);
                                             }
                                         }
                                         catch (Exception e)
@@ -505,8 +511,9 @@ namespace NorleTec
 
                                         if (isUnpackFileType(file.Name))
                                         {
-                                            rarList.Add(new CompressedFile(file, unpackDirectory, MonitorID));
-                                            rarListFound.Add(new CompressedFile(file, unpackDirectory, MonitorID));
+                                            CompressedFile found = new CompressedFile(file, unpackDirectory, MonitorID);
+                                            rarList.Add(found);
+                                            rarListFound.Add(found);
                                         }
                                     }
                                     catch (Exception)
