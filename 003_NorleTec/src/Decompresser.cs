@@ -46,7 +46,10 @@ namespace Decompresser
 
     internal static class Entries
     {
-        private static readonly string[] archiveExtensions = { ".rar", ".zip", ".7z", ".iso", ".001", ".gz", ".tar" };
+        /// <summary>
+        /// The extensions of the archives the monitor unpacks
+        /// </summary>
+        public static readonly string[] ArchiveExtensions = { ".rar", ".zip", ".7z", ".iso", ".001", ".gz", ".tar" };
 
         /// <summary>
         /// The entries whose names the monitor unpacks, as pairs for Monitor.checkUnpackedFiles; null when the archive can't be read
@@ -58,7 +61,7 @@ namespace Decompresser
                 List<string> pairs = new List<string>();
                 foreach (string name in readNames())
                 {
-                    if (archiveExtensions.Contains(Path.GetExtension(name).ToLower()))
+                    if (ArchiveExtensions.Contains(Path.GetExtension(name).ToLower()))
                     {
                         pairs.Add(file.UnpackDirectory + "\\" + name.TrimStart('\\', '/'));
                         pairs.Add(file.Root + "\\" + Path.GetFileName(name));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
 using Configuration;
+using Decompresser;
 using FileHolder;
 
 namespace NorleTec
@@ -42,7 +43,7 @@ namespace NorleTec
         public static Monitor CreateMonitor(string watched, string unpack, int minutes, StandardMonitorSettings settings)
         {
             Monitor monitor = new Monitor(watched, unpack, minutes, settings);
-            monitor.ApprovedFiles.AddRange(new[] { ".rar", ".zip", ".7z", ".iso", ".001", ".gz", ".tar" });
+            monitor.ApprovedFiles.AddRange(Entries.ArchiveExtensions);
             monitor.MediaFiles = new List<string>();
             return monitor;
         }
