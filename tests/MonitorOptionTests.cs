@@ -42,7 +42,7 @@ public class MonitorOptionTests
     }
 
     [Fact]
-    public void SeparateFolders_and_SubTree_place_the_files_by_archive_name_and_folder()
+    public void SubFolderScan_SeparateFolders_and_SubTree_place_the_files_by_archive_name_and_folder()
     {
         using (TestMonitor t = new TestMonitor())
         {
@@ -50,8 +50,10 @@ public class MonitorOptionTests
             t.Monitor.UseSubTree = true;
             Directory.CreateDirectory(t.Watched + "/shows/new");
             Archives.Zip(t.Watched + "/shows/new/pilot.zip", "pilot.txt", "pilot");
+            Assert.Empty(t.Scan());
 
-            t.Scan();
+            t.Monitor.UseSubFolderScan = true;
+            Assert.Single(t.Scan());
 
             Assert.Equal("pilot", Read(t.Unpack + "/shows/new/pilot.zip/pilot.txt"));
         }
@@ -175,6 +177,23 @@ public class MonitorOptionTests
             Assert.Empty(t.Monitor.GetListObjects());
             Assert.Single(t.Scan());
             Assert.True(File.Exists(t.Unpack + "/later.txt"));
+        }
+    }
+
+    [Fact]
+    public void A_scan_of_a_removed_watched_folder_fails_once_and_the_next_scan_works()
+    {
+        using (TestMonitor t = new TestMonitor(new StandardMonitorSettings { UseDeveloperLog = true }))
+        {
+            Assert.Empty(t.Scan());
+            Directory.Delete(t.Watched);
+            t.Monitor.ScanNow();
+            Thread.Sleep(1000);
+            Assert.Single(File.ReadAllLines(ErrorLogger.LogFile), line => line.Contains("Monitor.Run: ") && line.Contains(t.Watched));
+
+            Directory.CreateDirectory(t.Watched);
+            Archives.Zip(t.Watched + "/back.zip", "back.txt", "back");
+            Assert.Equal(CompressedFile.Status.done, Assert.Single(t.Scan()).RarStatus);
         }
     }
 

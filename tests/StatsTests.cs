@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Threading.Tasks;
 using Configuration;
 using FileHolder;
+using NorleTec;
 using Xunit;
 using Api = APIHandler.APIHandler;
 
@@ -79,7 +81,7 @@ public class StatsTests : IDisposable
     }
 
     [Fact]
-    public void Monitor_puts_the_servers_password_on_the_archive_and_uses_it_at_the_next_scan()
+    public void Monitor_unpacks_with_the_servers_password_in_the_same_scan()
     {
         using (TestMonitor t = new TestMonitor())
         {
@@ -87,11 +89,29 @@ public class StatsTests : IDisposable
             t.Put("Rar.encrypted_filesOnly.rar", "locked.rar");
 
             CompressedFile found = Assert.Single(t.Scan());
-            Assert.Equal(CompressedFile.Status.Password_Needed, found.RarStatus);
+            Assert.Equal(CompressedFile.Status.done, found.RarStatus);
             Assert.Equal("test", found.Password);
-
-            Assert.Equal(CompressedFile.Status.done, Assert.Single(t.Scan()).RarStatus);
             Assert.True(File.Exists(Path.Combine(t.Unpack, "jpg/test.jpg")));
+        }
+    }
+
+    [Theory]
+    [InlineData("test", "", true)]
+    [InlineData("wrong", "", false)]
+    [InlineData("", "wrong\n", false)]
+    public void Unpacker_tries_the_listed_and_the_servers_passwords_once_each(string serverPassword, string list, bool unpacked)
+    {
+        using (TestMonitor t = new TestMonitor())
+        {
+            if (serverPassword != "") Api.SavePassword(serverPassword, "locked.rar");
+            if (list != "") File.WriteAllText(Path.Combine(t.Watched, "password.txt"), list);
+            Unpacker unpacker = new Unpacker(new CompressedFile(new FileInfo(t.Put("Rar.encrypted_filesOnly.rar", "locked.rar")), t.Unpack, 0));
+
+            Task<bool> unpack = Task.Run(() => unpacker.Unpack());
+            Assert.True(unpack.Wait(20000), "the unpacker did not stop");
+            Assert.Equal(unpacked, unpack.Result);
+            Assert.Equal(!unpacked, unpacker.MissingPassword);
+            Assert.Equal(unpacked ? 3 : 0, Directory.GetFiles(t.Unpack, "*", SearchOption.AllDirectories).Length);
         }
     }
 

@@ -1,7 +1,10 @@
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
 using Configuration;
 using FileHolder;
+using NorleTec;
 using Xunit;
 
 public class UnpackTests
@@ -111,6 +114,65 @@ public class UnpackTests
             found.Password = "secret7z";
             Assert.Equal(CompressedFile.Status.done, Assert.Single(t.Scan()).RarStatus);
             Assert.Equal("first file\n", File.ReadAllText(Path.Combine(t.Unpack, "one.txt")));
+        }
+    }
+
+    [Theory]
+    [InlineData("zip")]
+    [InlineData("iso")]
+    [InlineData("tar")]
+    [InlineData("hjsplit")]
+    public void An_archive_whose_file_cannot_be_written_is_not_done(string format)
+    {
+        using (TestMonitor t = new TestMonitor())
+        {
+            string watched = t.Watched + "/";
+            Directory.CreateDirectory(Path.Combine(t.Unpack, "movie.bin"));
+            switch (format)
+            {
+                case "zip": Archives.Zip(watched + "movie.zip", "movie.bin", "zip"); break;
+                case "iso": Archives.Iso(watched + "movie.iso", "movie.bin", "iso"); break;
+                case "tar": Archives.Tar(watched + "movie.tar", "movie.bin", "tar", false); break;
+                case "hjsplit": Archives.Split(watched + "movie.bin", data, 20000); break;
+            }
+
+            Assert.Equal(CompressedFile.Status.ok_File_reset_Path_not_same, Assert.Single(t.Scan()).RarStatus);
+        }
+    }
+
+    [Fact]
+    public void Unpacker_tries_a_zip_with_a_bad_crc_once_more_and_fails()
+    {
+        using (TestMonitor t = new TestMonitor())
+        {
+            string zip = t.Watched + "/bad.zip";
+            using (Ionic.Zip.ZipFile z = new Ionic.Zip.ZipFile { CompressionLevel = Ionic.Zlib.CompressionLevel.None })
+            {
+                z.AddEntry("bad.txt", "hello zip");
+                z.Save(zip);
+            }
+            byte[] bytes = File.ReadAllBytes(zip);
+            bytes[Encoding.GetEncoding(28591).GetString(bytes).IndexOf("hello zip")] = (byte)'j';
+            File.WriteAllBytes(zip, bytes);
+            Unpacker unpacker = new Unpacker(new CompressedFile(new FileInfo(zip), t.Unpack, 0)) { UseOverwrite = true };
+
+            Task<bool> unpack = Task.Run(() => unpacker.Unpack());
+            Assert.True(unpack.Wait(20000), "the unpacker did not stop");
+            Assert.False(unpack.Result);
+        }
+    }
+
+    [Fact]
+    public void An_archive_whose_name_begins_a_found_archives_name_is_unpacked_too()
+    {
+        using (TestMonitor t = new TestMonitor())
+        {
+            Archives.Zip(t.Watched + "/movie2.zip", "movie2.txt", "2");
+            t.Scan();
+            Archives.Zip(t.Watched + "/movie.zip", "movie.txt", "1");
+
+            Assert.Equal(2, t.Scan().Length);
+            Assert.Equal("1", File.ReadAllText(Path.Combine(t.Unpack, "movie.txt")));
         }
     }
 }

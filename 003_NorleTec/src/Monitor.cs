@@ -266,10 +266,12 @@ namespace NorleTec
                                  */
                                 try
                                 {
-                                    rarList.RemoveAt(element);
+                                    listSemaphore.WaitOne();
+                                    rarList.Remove(t);
                                     element--;
                                 }
                                 catch (Exception) { }
+                                finally { listSemaphore.Release(); }
                             }
                             element++;
 
@@ -289,14 +291,6 @@ namespace NorleTec
                     {
                         if (ScanDone != null) ScanDone(MonitorID, TimeInterval);
                     }
-                    if (KeepAlive)
-                    {
-                        timer.Interval = _timeInterval * 1000;
-                        timer.Elapsed += timer_Elapsed;
-                        timer.Start();
-                        runSemaphore.WaitOne();
-                    }
-                    else break;
                 }
                 catch (Exception e)
                 {
@@ -306,6 +300,15 @@ namespace NorleTec
                         ErrorLogger.noteError(@"Monitor.Run: " + e.StackTrace, ErrorLogger.LogType.File);
                     }
                 }
+                //a scan that failed waits for the next one too
+                if (KeepAlive)
+                {
+                    timer.Interval = _timeInterval * 1000;
+                    timer.Elapsed += timer_Elapsed;
+                    timer.Start();
+                    runSemaphore.WaitOne();
+                }
+                else break;
             }
         }
 
@@ -422,22 +425,28 @@ namespace NorleTec
         public void LookForObjects()
         {
             listSemaphore.WaitOne();
-            if(UseDeveloperLog) ErrorLogger.noteError("Searching for objects. Current count: " + rarList.Count, ErrorLogger.LogType.File);
-            DirectoryInfo root = new DirectoryInfo(rootDirectory);
-            DirectoryInfo[] dirs = new DirectoryInfo[1];
-            dirs[0] = root;
-            //first scan current dir
-            ScanFolder(dirs);
-
-            //then sub dirs
-            if (UseSubFolderScan)
+            try
             {
-                ScanFolder(root.GetDirectories());
-            }
+                if(UseDeveloperLog) ErrorLogger.noteError("Searching for objects. Current count: " + rarList.Count, ErrorLogger.LogType.File);
+                DirectoryInfo root = new DirectoryInfo(rootDirectory);
+                DirectoryInfo[] dirs = new DirectoryInfo[1];
+                dirs[0] = root;
+                //first scan current dir
+                ScanFolder(dirs);
+
+                //then sub dirs
+                if (UseSubFolderScan)
+                {
+                    ScanFolder(root.GetDirectories());
+                }
             
-            if (ListChanged != null) ListChanged(rarList);
-            if (UseDeveloperLog) ErrorLogger.noteError("element list count after search: " + rarList.Count, ErrorLogger.LogType.File);
-            listSemaphore.Release();
+                if (ListChanged != null) ListChanged(rarList);
+                if (UseDeveloperLog) ErrorLogger.noteError("element list count after search: " + rarList.Count, ErrorLogger.LogType.File);
+            }
+            finally
+            {
+                listSemaphore.Release();
+            }
         }
 
         public void resetFoundList()
@@ -460,7 +469,8 @@ namespace NorleTec
             if (UseDeveloperLog) ErrorLogger.noteError("Dirs Count: " + dirs.Length, ErrorLogger.LogType.File);
             foreach (var dir in dirs)
             {
-                ScanFolder(dir.GetDirectories());
+                //the watched folder's subfolders are scanned by LookForObjects, with UseSubFolderScan
+                if (dir.FullName != new DirectoryInfo(rootDirectory).FullName) ScanFolder(dir.GetDirectories());
 
                 if (UseDeveloperLog) ErrorLogger.noteError("File Count: " + dir.GetFiles().Length, ErrorLogger.LogType.File);
                 foreach (var file in dir.GetFiles())
@@ -527,6 +537,10 @@ namespace NorleTec
                                 if(UseLogging)
                                         ErrorLogger.noteError("Monitor.lookForObjects: " + e.Message, ErrorLogger.LogType.File,
                                                               SaveInformationInDb);
+                            }
+                            finally
+                            {
+                                if (decompresser != null) decompresser.Close();
                             }
                         }
                         continue;
@@ -631,13 +645,13 @@ namespace NorleTec
                 if (File.Name.Contains(".part"))
                 {
                     int pos = File.Name.IndexOf(".part");
-                    if (rar2.Filename.ToLower().Contains(File.Name.ToLower().Substring(0, pos)))
+                    if (rar2.Filename.ToLower().StartsWith(File.Name.ToLower().Substring(0, pos + 5)))
                     {
                         match = true;
                     }
                     continue;
                 }
-                if (rar2.Filename.ToLower().Contains(File.Name.ToLower().Remove(File.Name.Length - 4, 4))) match = true;
+                if (Path.GetFileNameWithoutExtension(rar2.Filename).ToLower() == Path.GetFileNameWithoutExtension(File.Name).ToLower()) match = true;
             }
             return match;
         }
@@ -1034,7 +1048,8 @@ namespace NorleTec
                                 List<string> passes = APIHandler.APIHandler.GetPasswords(rar.Filename);
                                 if (passes.Count > 0)
                                 {
-                                    rar.Password = passes[0];
+                                    rarTest.Password = passes[0];
+                                    temppass = rarTest.Password;
                                 }
                                 isAuto = true;
                             }
@@ -1354,9 +1369,17 @@ namespace NorleTec
         {
             if (DeleteFilesFromList)
             {
-                for (int i = 0; i < deleteIndex.Count; i++)
+                listSemaphore.WaitOne();
+                try
                 {
-                    rarList.RemoveAt(deleteIndex[i] - i);
+                    for (int i = 0; i < deleteIndex.Count; i++)
+                    {
+                        rarList.RemoveAt(deleteIndex[i] - i);
+                    }
+                }
+                finally
+                {
+                    listSemaphore.Release();
                 }
                 if (deleteIndex.Count > 0)
                 {

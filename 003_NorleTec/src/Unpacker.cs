@@ -38,9 +38,10 @@ namespace NorleTec
 
         public void UnpackAsync()
         {
+            Unrar unrar = null;
             try
             {
-                Unrar unrar = new Unrar(_rarfile.FullFilename);
+                unrar = new Unrar(_rarfile.FullFilename);
                 if (!String.IsNullOrEmpty(_rarfile.Password))
                 {
                     unrar.Password = _rarfile.Password;
@@ -68,6 +69,13 @@ namespace NorleTec
             catch (Exception e)
             {
                 ErrorLogger.noteError("Unpacker.unpackAsync: " + e.Message, ErrorLogger.LogType.UnpackMonitor, SaveInformationInDb);
+            }
+            finally
+            {
+                if (unrar != null)
+                {
+                    unrar.Close();
+                }
             }
             if (finishedWithID != null)
                 finishedWithID(_rarfile.RarFileID);
@@ -116,6 +124,8 @@ namespace NorleTec
                                 MissingPassword = true;
                                 return false;
                             }
+                            //open the archive again, so the entries before this one get the new password too
+                            break;
                         }
                     }
                 }
@@ -159,6 +169,7 @@ namespace NorleTec
                 zip.Open();
 
                 bool trying = true;
+                bool retried = false;
                 while (zip.ReadNext())
                 {
                     while (trying)
@@ -183,6 +194,12 @@ namespace NorleTec
                         }
                         catch (Ionic.Zip.ZipException)
                         {
+                            //the files in the way are removed and the extract tried once more
+                            if (retried)
+                            {
+                                return false;
+                            }
+                            retried = true;
                             List<string> fileList = zip.GetFileList();
                             foreach (var f in fileList)
                             {
@@ -221,8 +238,13 @@ namespace NorleTec
                 }
                 zip.Close();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                if (UseLogging)
+                {
+                    ErrorLogger.noteError("Unpacker.unpack zip: " + e.Message, ErrorLogger.LogType.UnpackMonitor, SaveInformationInDb);
+                }
+                return false;
             }
             finally
             {
@@ -286,6 +308,7 @@ namespace NorleTec
                             }
                             catch (Exception)
                             {
+                                return false;
                             }
                         }
                         _7zips.Extract();
@@ -331,8 +354,13 @@ namespace NorleTec
                 {
                     iso.Extract();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    if (UseLogging)
+                    {
+                        ErrorLogger.noteError("Unpacking Iso: " + ex.Message, ErrorLogger.LogType.UnpackMonitor, SaveInformationInDb);
+                    }
+                    return false;
                 }
                 iso.Close();
             }
@@ -390,6 +418,7 @@ namespace NorleTec
                     {
                         ErrorLogger.noteError("Unpacking HjFiles: " + ex.Message, ErrorLogger.LogType.UnpackMonitor, SaveInformationInDb);
                     }
+                    return false;
                 }
                 hj.Close();
                 return true;
@@ -445,6 +474,7 @@ namespace NorleTec
                     {
                         ErrorLogger.noteError("Unpacking Tar: " + ex.Message, ErrorLogger.LogType.UnpackMonitor, SaveInformationInDb);
                     }
+                    return false;
                 }
                 tf.Close();
                 return true;
@@ -518,7 +548,8 @@ namespace NorleTec
                         string pass = streamReader.ReadLine();
                         if (pass == passwordtry)
                         {
-                            newPass = streamReader.ReadLine();
+                            //after the list's last line there is no next password
+                            newPass = streamReader.ReadLine() ?? passwordtry;
                             foundData = true;
                             break;
                         }
@@ -542,7 +573,7 @@ namespace NorleTec
                             string pass = streamReader.ReadLine();
                             if (pass == passwordtry)
                             {
-                                newPass = streamReader.ReadLine();
+                                newPass = streamReader.ReadLine() ?? passwordtry;
                                 break;
                             }
 
@@ -570,6 +601,8 @@ namespace NorleTec
                     {
                         return "unpackMonitorPasswordMissing";
                     }
+                    dbpassTested = true;
+                    return newPass;
                 }
                 if (dbpassTested)
                 {
