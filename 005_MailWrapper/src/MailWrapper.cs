@@ -62,6 +62,13 @@ namespace MailWrapper
 			{
 				return false;
 			}
+			finally
+			{
+				// Mono's MailMessage.Dispose leaves the attachment's file open
+				m.Attachments.Dispose();
+				m.Dispose();
+				sc.Dispose();
+			}
 			
 			return true;
 		}
