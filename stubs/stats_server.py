@@ -1,14 +1,18 @@
 #!/usr/bin/env python3
-"""Stand-in for the stats web server that 004_APIHandler calls (.../api/index.php?output=xml&method=...).
+"""Stand-in for the stats web server that 004_APIHandler calls (https://.../api/index.php?output=xml&method=...).
 
 Run: python3 stubs/stats_server.py PORT DATAFILE.json
 It listens on 127.0.0.1:PORT and takes APIHandler's requests as their HTTP proxy: point a run at it with
 http_proxy=http://127.0.0.1:PORT, a test with APIHandler.client.Proxy = new WebProxy("http://127.0.0.1:PORT").
+It answers the proxy's CONNECT itself and reads the calls inside over TLS, with a self-signed certificate for
+stats.example that openssl makes once beside DATAFILE (stats.crt, stats.key): a caller must trust it.
 Saved passwords, errors and user registrations, and the help and changelog topics it answers with, live in
 DATAFILE.json, read at start and written after each change.
 """
 import json
 import os
+import ssl
+import subprocess
 import sys
 from http.server import HTTPServer, BaseHTTPRequestHandler
 from urllib.parse import parse_qs, urlsplit
@@ -19,6 +23,16 @@ data = {"passwords": {}, "errors": [], "users": [], "helptopics": [], "changelog
 if os.path.exists(data_file):
     with open(data_file, encoding="utf-8") as f:
         data.update(json.load(f))
+
+
+folder = os.path.dirname(os.path.abspath(data_file))
+cert, key = os.path.join(folder, "stats.crt"), os.path.join(folder, "stats.key")
+if not os.path.exists(cert):
+    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", key, "-out", cert,
+                    "-days", "3650", "-subj", "/CN=stats.example", "-addext", "subjectAltName=DNS:stats.example"],
+                   check=True, capture_output=True)
+context = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
+context.load_cert_chain(cert, key)
 
 
 def save():
@@ -33,6 +47,15 @@ def topics(element, key):
 
 
 class Handler(BaseHTTPRequestHandler):
+    def do_CONNECT(self):
+        # the tunnel of an https call: the calls that follow come over TLS
+        self.send_response(200, "Connection established")
+        self.end_headers()
+        self.connection = context.wrap_socket(self.connection, server_side=True)
+        self.rfile = self.connection.makefile("rb")
+        self.wfile = self.connection.makefile("wb")
+        self.close_connection = False
+
     def do_GET(self):
         query = {k: v[0] for k, v in parse_qs(urlsplit(self.path).query, keep_blank_values=True).items()}
         method = query.get("method", "")

@@ -5,6 +5,7 @@ using System.Net;
 using System.Text;
 using Xunit;
 
+[Collection("certificate callback")]
 public class MailTests : IDisposable
 {
     readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mail-" + Guid.NewGuid().ToString("N"))).FullName;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Configuration;
 using FileHolder;
@@ -9,11 +10,13 @@ using NorleTec;
 using Xunit;
 using Api = APIHandler.APIHandler;
 
+[Collection("certificate callback")]
 public class StatsTests : IDisposable
 {
     readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "stats-" + Guid.NewGuid().ToString("N"))).FullName;
     readonly string dataFile;
     readonly Server server;
+    bool certificateChecked;
 
     public StatsTests()
     {
@@ -21,11 +24,16 @@ public class StatsTests : IDisposable
         File.WriteAllText(dataFile, "{\"helptopics\": [{\"title\": \"Start\", \"body\": \"Pick a folder\"}], \"changelogs\": [{\"title\": \"1.0\", \"body\": \"First release\"}]}");
         server = new Server("/usr/bin/python3 " + Server.Stub("stats_server.py") + " {port} " + dataFile);
         Api.client.Proxy = new WebProxy("http://127.0.0.1:" + server.Port);
+        // the calls go over https: the stand-in's self-signed certificate is trusted
+        string trusted = new X509Certificate2(Path.Combine(folder, "stats.crt")).GetCertHashString();
+        ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+            (certificateChecked = true) && certificate.GetCertHashString() == trusted;
     }
 
     public void Dispose()
     {
         Api.client.Proxy = null;
+        ServicePointManager.ServerCertificateValidationCallback = null;
         server.Dispose();
         Directory.Delete(folder, true);
     }
@@ -43,6 +51,7 @@ public class StatsTests : IDisposable
         string records = File.ReadAllText(dataFile);
         Assert.Contains("\"message\": \"disk full\",\n   \"id\": \"pc1\"", records);
         Assert.Contains("\"status\": \"active\"", records);
+        Assert.True(certificateChecked, "the calls did not go over TLS");
     }
 
     [Fact]

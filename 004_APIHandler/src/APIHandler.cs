@@ -13,7 +13,7 @@ namespace APIHandler
         public static WebClient client = new WebClient();
 
         // The domain API Calles are Sendt to
-        private static string Domain = "http://stats.example/UnpackMonitor/api/index.php?output=xml&";
+        private static string Domain = "https://stats.example/UnpackMonitor/api/index.php?output=xml&";
 
         /// <summary>
         /// Saves the given password to a filename
