@@ -1,5 +1,5 @@
 #!/usr/bin/python3
-"""Stand-in mail server for 005_MailWrapper: SMTP on 127.0.0.1 with STARTTLS and a login.
+"""Stand-in mail server for MailWrapper: SMTP on 127.0.0.1 with STARTTLS and a login.
 
 Run with Debian's Python (python3-aiosmtpd): /usr/bin/python3 stubs/smtp_server.py PORT USER PASSWORD MAILDIR
 It makes a self-signed certificate with openssl at start, allows the old TLS that Mono's client speaks,

@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the stats web server that 004_APIHandler calls (https://.../api/index.php?output=xml&method=...).
+"""Stand-in for the stats web server that APIHandler calls (https://.../api/index.php?output=xml&method=...).
 
 Run: python3 stubs/stats_server.py PORT DATAFILE.json
 It listens on 127.0.0.1:PORT and takes APIHandler's requests as their HTTP proxy: point a run at it with
