@@ -164,7 +164,7 @@ namespace NorleTec
                 {
                     LookForObjects(); // check for objects
                     int element = 0;
-                    List<int> list = new List<int>(); // indexes
+                    List<int> deleteIndex = new List<int>(); // indexes
                     if (rarList.Count > 0)
                     {
                         CompressedFile[] files = new CompressedFile[rarList.Count];
@@ -231,7 +231,7 @@ namespace NorleTec
                                         {
                                             deleteRarFilesFromHD(t);
                                         }
-                                        list.Add(element);
+                                        deleteIndex.Add(element);
 
                                         if (FTPHost != null)
                                         {
@@ -281,9 +281,9 @@ namespace NorleTec
                                 checkUnpackedFiles(t);
                             }
                         }
-                        if (list.Count > 0)
+                        if (deleteIndex.Count > 0)
                         {
-                            deleteFiles(list);
+                            deleteFiles(deleteIndex);
                         }
                         if (ScanDone != null) ScanDone(MonitorID, TimeInterval);
                     }
@@ -598,11 +598,11 @@ namespace NorleTec
             }
         }
 
-        public bool IsFileToMove(string extention)
+        public bool IsFileToMove(string extension)
         {
             foreach (var media in MediaFiles)
             {
-                if (media.ToLower() == extention.ToLower()) return true;
+                if (media.ToLower() == extension.ToLower()) return true;
             }
             return false;
         }
@@ -614,17 +614,17 @@ namespace NorleTec
             switch (rar.FileType)
             {
                 case CompressedFile.Filetype.Rar:
-                    return isProccedAllowedRar(rar, out outrar);
+                    return isProceedAllowedRar(rar, out outrar);
                 case CompressedFile.Filetype.Zip:
-                    return isProccedAllowedZip(rar, out outrar);
+                    return isProceedAllowedZip(rar, out outrar);
                 case CompressedFile.Filetype.Z7Zip:
-                    return isProccedAllowed7zip(rar, out outrar);
+                    return isProceedAllowed7zip(rar, out outrar);
                 case CompressedFile.Filetype.ISO:
-                    return isProccedAllowedIso(rar, out outrar);
+                    return isProceedAllowedIso(rar, out outrar);
                 case CompressedFile.Filetype.HJ:
-                    return isProccedAllowedHjFiles(rar, out outrar);
+                    return isProceedAllowedHjFiles(rar, out outrar);
                 case CompressedFile.Filetype.Tar:
-                    return isProccedAllowedTarFiles(rar, out outrar);
+                    return isProceedAllowedTarFiles(rar, out outrar);
                 default:
                     throw new ArgumentOutOfRangeException();
             }
@@ -637,21 +637,21 @@ namespace NorleTec
             return false;
         }
         
-        private bool doesFileAlreadyExist(FileInfo File)
+        private bool doesFileAlreadyExist(FileInfo file)
         {
             bool match = false;
-            foreach (var rar2 in rarListFound)
+            foreach (var found in rarListFound)
             {
-                if (File.Name.Contains(".part"))
+                if (file.Name.Contains(".part"))
                 {
-                    int pos = File.Name.IndexOf(".part");
-                    if (rar2.Filename.ToLower().StartsWith(File.Name.ToLower().Substring(0, pos + 5)))
+                    int pos = file.Name.IndexOf(".part");
+                    if (found.Filename.ToLower().StartsWith(file.Name.ToLower().Substring(0, pos + 5)))
                     {
                         match = true;
                     }
                     continue;
                 }
-                if (Path.GetFileNameWithoutExtension(rar2.Filename).ToLower() == Path.GetFileNameWithoutExtension(File.Name).ToLower()) match = true;
+                if (Path.GetFileNameWithoutExtension(found.Filename).ToLower() == Path.GetFileNameWithoutExtension(file.Name).ToLower()) match = true;
             }
             return match;
         }
@@ -966,7 +966,7 @@ namespace NorleTec
             }
         }
 
-        private bool isProccedAllowedRar(CompressedFile rar, out CompressedFile outrar)
+        private bool isProceedAllowedRar(CompressedFile rar, out CompressedFile outrar)
         {
             requiresPassword = false;
             string temppass = "";
@@ -1060,7 +1060,7 @@ namespace NorleTec
                 }
                 catch (Exception e)
                 {
-                    if (UseDeveloperLog) ErrorLogger.noteError("Error in isProccedAllowedRar. Error: " + e.Message, ErrorLogger.LogType.File);
+                    if (UseDeveloperLog) ErrorLogger.noteError("Error in isProceedAllowedRar. Error: " + e.Message, ErrorLogger.LogType.File);
                 }
                 finally
                 {
@@ -1082,7 +1082,7 @@ namespace NorleTec
             return true;
         }
 
-        private bool isProccedAllowedZip(CompressedFile rar, out CompressedFile outrar)
+        private bool isProceedAllowedZip(CompressedFile rar, out CompressedFile outrar)
         {
             requiresPassword = false;
             IDecompresser decomp = null;
@@ -1156,7 +1156,7 @@ namespace NorleTec
             return true;
         }
 
-        private bool isProccedAllowed7zip(CompressedFile rar, out CompressedFile outrar)
+        private bool isProceedAllowed7zip(CompressedFile rar, out CompressedFile outrar)
         {
             requiresPassword = false;
             IDecompresser decomp = null;
@@ -1229,7 +1229,7 @@ namespace NorleTec
             return true;
         }
 
-        private bool isProccedAllowedIso(CompressedFile rar, out CompressedFile outrar)
+        private bool isProceedAllowedIso(CompressedFile rar, out CompressedFile outrar)
         {
             requiresPassword = false;
             IDecompresser decomp = null;
@@ -1275,7 +1275,7 @@ namespace NorleTec
             return true;
         }
 
-        private bool isProccedAllowedHjFiles(CompressedFile rar, out CompressedFile outrar)
+        private bool isProceedAllowedHjFiles(CompressedFile rar, out CompressedFile outrar)
         {
             requiresPassword = false;
             IDecompresser decomp = null;
@@ -1320,7 +1320,7 @@ namespace NorleTec
             return true;
         }
 
-        private bool isProccedAllowedTarFiles(CompressedFile rar, out CompressedFile outrar)
+        private bool isProceedAllowedTarFiles(CompressedFile rar, out CompressedFile outrar)
         {
             requiresPassword = false;
             IDecompresser decomp = null;
@@ -1530,7 +1530,7 @@ namespace NorleTec
                 if (!fileExist) rarListFound.Add(newFile);
 
                 //remove file if it is in rarList, else we try to scan it
-                int currentelment = 0;
+                int currentElement = 0;
                 fileExist = false;
                 foreach (var file in rarList)
                 {
@@ -1539,9 +1539,9 @@ namespace NorleTec
                         fileExist = true;
                         break;
                     }
-                    currentelment++;
+                    currentElement++;
                 }
-                if (fileExist) rarList.RemoveAt(currentelment);
+                if (fileExist) rarList.RemoveAt(currentElement);
                 ScanNow();
                 return true;
             }
@@ -1562,13 +1562,13 @@ namespace NorleTec
             try
             {
                 listSemaphore.WaitOne();
-                int currentelment = 0;
+                int currentElement = 0;
                 foreach (var file in rarListFound)
                 {
                     if (file.FullFilename == fullFileName) break;
-                    currentelment++;
+                    currentElement++;
                 }
-                rarListFound.RemoveAt(currentelment);
+                rarListFound.RemoveAt(currentElement);
 
                 ScanNow();
                 return true;
