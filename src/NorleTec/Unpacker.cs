@@ -258,31 +258,31 @@ namespace NorleTec
 
         private bool unPack7zipFiles(string fullFilename)
         {
-            Decompresser.SevenZips _7zips = null;
+            Decompresser.SevenZips sevenZips = null;
             if (!String.IsNullOrEmpty(_rarfile.Password))
             {
-                _7zips = new Decompresser.SevenZips(fullFilename, _rarfile.Password);
+                sevenZips = new Decompresser.SevenZips(fullFilename, _rarfile.Password);
             }
             else
             {
-                _7zips = new Decompresser.SevenZips(fullFilename);
+                sevenZips = new Decompresser.SevenZips(fullFilename);
             }
 
             try
             {
                 if (!String.IsNullOrEmpty(_rarfile.UnpackDirectory))
                 {
-                    _7zips.DestinationPath = getUnpackDirectory(fullFilename, MonitoredFolder, _rarfile.UnpackDirectory);
+                    sevenZips.DestinationPath = getUnpackDirectory(fullFilename, MonitoredFolder, _rarfile.UnpackDirectory);
                 }
                 else
                 {
-                    _7zips.DestinationPath = getUnpackDirectory(fullFilename, MonitoredFolder, _rarfile.Root);
+                    sevenZips.DestinationPath = getUnpackDirectory(fullFilename, MonitoredFolder, _rarfile.Root);
                 }
-                _7zips.Open();
+                sevenZips.Open();
 
                 {
                     bool trying = true;
-                    while (_7zips.ReadNext())
+                    while (sevenZips.ReadNext())
                     {
                         if (!KeepAlive)
                         {
@@ -292,14 +292,14 @@ namespace NorleTec
                         {
                             try
                             {
-                                if (_7zips.TestArchive())
+                                if (sevenZips.TestArchive())
                                 {
                                     trying = false;
                                 }
                                 else
                                 {
-                                    _7zips.Password = returnNextPassword(_7zips.Password);
-                                    if (_7zips.Password == "unpackMonitorPasswordMissing")
+                                    sevenZips.Password = returnNextPassword(sevenZips.Password);
+                                    if (sevenZips.Password == "unpackMonitorPasswordMissing")
                                     {
                                         MissingPassword = true;
                                         return false;
@@ -311,10 +311,10 @@ namespace NorleTec
                                 return false;
                             }
                         }
-                        _7zips.Extract();
+                        sevenZips.Extract();
                     }
                 }
-                _7zips.Close();
+                sevenZips.Close();
 
                 return true;
             }
@@ -328,9 +328,9 @@ namespace NorleTec
             }
             finally
             {
-                if (_7zips != null)
+                if (sevenZips != null)
                 {
-                    _7zips.Close();
+                    sevenZips.Close();
                 }
             }
         }
@@ -505,23 +505,20 @@ namespace NorleTec
         string getUnpackDirectory(string fullFilename, string monitorPath, string unpackPath)
         {
             string path = unpackPath;
-            string filename = "";
             if (UnpackAsSubtree)
             {
-                string[] spl;
-                spl = fullFilename.Split('\\');
-                filename = "";
+                string[] spl = fullFilename.Split('\\');
+                string subFolder = "";
                 for (int x = 0; x < spl.Length - 1; x++)
                 {
-                    filename = filename + spl[x] + "\\";
+                    subFolder = subFolder + spl[x] + "\\";
                 }
-                filename = filename.Replace(monitorPath, "");
-                path = string.Format("{0}\\{1}", unpackPath, filename);
+                subFolder = subFolder.Replace(monitorPath, "");
+                path = string.Format("{0}\\{1}", unpackPath, subFolder);
             }
             if (UseSeparateFolders)
             {
-                string[] spl;
-                spl = fullFilename.Split('\\');
+                string[] spl = fullFilename.Split('\\');
                 path = path + "\\" + spl[spl.Length - 1];
             }
             return path;
