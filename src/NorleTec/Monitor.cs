@@ -181,7 +181,7 @@ namespace NorleTec
                             }
                             else if (t.RarStatus != CompressedFile.Status.ok_File_reset_Path_not_same && File.Exists(t.FullFilename)) // if not allready tried
                             {
-                                CompressedFile outRar = t;
+                                CompressedFile outRar;
                                 if (isProceedAllowed(t, out outRar))
                                 {
                                     if (FTPHost != null)
@@ -558,11 +558,11 @@ namespace NorleTec
                                     {
                                         if (MoveMediaFiles)
                                         {
-                                            System.IO.File.Move(file.FullName, UnpackFolder + "\\" + file.Name);
+                                            File.Move(file.FullName, UnpackFolder + "\\" + file.Name);
                                         }
                                         else
                                         {
-                                            System.IO.File.Copy(file.FullName, UnpackFolder + "\\" + file.Name, UseOverwrite);
+                                            File.Copy(file.FullName, UnpackFolder + "\\" + file.Name, UseOverwrite);
                                         }
 
                                     }
@@ -571,11 +571,11 @@ namespace NorleTec
                                 {
                                     if (MoveMediaFiles)
                                     {
-                                        System.IO.File.Move(file.FullName, UnpackFolder + "\\" + file.Name);
+                                        File.Move(file.FullName, UnpackFolder + "\\" + file.Name);
                                     }
                                     else
                                     {
-                                        System.IO.File.Copy(file.FullName, UnpackFolder + "\\" + file.Name, UseOverwrite);
+                                        File.Copy(file.FullName, UnpackFolder + "\\" + file.Name, UseOverwrite);
                                     }
 
                                 }
